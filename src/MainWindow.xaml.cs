@@ -183,9 +183,9 @@ namespace zalraLio
                 var l = (sp.DataContext as LessonDownloader);
                 if ( (cancelDownload==false) && (l!=null) && (l.status==DownloadStatus.NotDownloaded) && (downloadProcessCounter < maxDownloadProcess))
                 {
-                    l.StartDownload();
                     downloadProcessCounter++;
                     downloadProcessStarted++;
+                    l.StartDownload();
                 }              
             }
             else
