@@ -108,6 +108,10 @@ namespace zalraLio
                 totalBytesRead = -1;
                 lastErrorMessage = ex.Message;
             }
+            finally
+            {
+                client.Dispose();
+            }
             if (progress != null)
                 progress.Value = 100;
             return totalBytesRead;

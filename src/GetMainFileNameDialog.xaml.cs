@@ -10,7 +10,7 @@ namespace zalraLio
     public partial class GetMainFileNameDialog : Window
     {
         /// <summary>
-        /// Null when the dialog was cancelled or the box was empty; the caller uses null to abort.
+        /// Null when the dialog was closed without a valid URL; the caller uses null to abort.
         /// </summary>
         public string mainFileUrl;
         public GetMainFileNameDialog()
@@ -26,12 +26,10 @@ namespace zalraLio
 
         private void Download_Click(object sender, RoutedEventArgs e)
         {
-            // The value is stored before validation, so closing the window from its title bar can
-            // still leave a malformed URL here.
-            mainFileUrl = URL.Text.Length > 0 ? URL.Text : null;
-            // Only an absolute, well-formed URI closes the dialog; otherwise it stays open with an
-            // example.
-            if (Uri.IsWellFormedUriString(URL.Text,UriKind.Absolute))
+            // Only an absolute, well-formed URI is stored and closes the dialog; otherwise it stays
+            // open with an example.
+            mainFileUrl = Uri.IsWellFormedUriString(URL.Text,UriKind.Absolute) ? URL.Text : null;
+            if (mainFileUrl != null)
                 Close();
             else
                 MessageBox.Show("Enter valid URL e.g. https://www.coursefiles.example/file/serve/1234567890123456", "Select Main File", MessageBoxButton.OK);

@@ -54,37 +54,48 @@ namespace zalraLio
                 MainWindow.UpdateDownload();
                 return;
             }
-            Directory.CreateDirectory(ppath);
-            string src = Path.GetFullPath(Path.Combine(ppath, id + ".zip"));
-            Downloader downloader = new Downloader();
-            if ((await downloader.DownloadWithProgress(url, src, progress)) < 0)
+            // A folder or file error also ends the lesson as an Error, so UpdateDownload is
+            // still called.
+            try
             {
-                text.Text = downloader.lastErrorMessage;
+                Directory.CreateDirectory(ppath);
+                string src = Path.GetFullPath(Path.Combine(ppath, id + ".zip"));
+                Downloader downloader = new Downloader();
+                if ((await downloader.DownloadWithProgress(url, src, progress)) < 0)
+                {
+                    text.Text = downloader.lastErrorMessage;
+                    text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                    status = DownloadStatus.Error;
+                }
+                else
+                {
+                    // After a cancel the zip is left unpacked, the status stays InProgress, and the
+                    // bar stays visible.
+                    if (MainWindow.mainWnd.cancelDownload == false)
+                    {
+                        progress.Value = 0;
+                        ZipHelper zip = new ZipHelper();
+                        await zip.UnZipFile(src, ppath, progress);
+                        if (zip.lastError != null)
+                        {
+                            text.Text = zip.lastError;
+                            text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                            status = DownloadStatus.Error;
+                        }
+                        else
+                            status = DownloadStatus.Downloaded;
+                        // The archive is removed once unpacked, whether or not unpacking succeeded.
+                        File.Delete(src);
+                        progress.Value = 0;
+                        progress.Visibility = Visibility.Collapsed;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                text.Text = e.Message;
                 text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
                 status = DownloadStatus.Error;
-            }
-            else
-            {
-                // After a cancel the zip is left unpacked, the status stays InProgress, and the
-                // bar stays visible.
-                if (MainWindow.mainWnd.cancelDownload == false)
-                {
-                    progress.Value = 0;
-                    ZipHelper zip = new ZipHelper();
-                    await zip.UnZipFile(src, ppath, progress);
-                    if (zip.lastError != null)
-                    {
-                        text.Text = zip.lastError;
-                        text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
-                        status = DownloadStatus.Error;
-                    }
-                    else
-                        status = DownloadStatus.Downloaded;
-                    // The archive is removed once unpacked, whether or not unpacking succeeded.
-                    File.Delete(src);
-                    progress.Value = 0;
-                    progress.Visibility = Visibility.Collapsed;
-                }
             }
             MainWindow.UpdateDownload();
         }

@@ -67,9 +67,21 @@ namespace zalraLio
             Progress.Value = 0;
             string src = Path.GetFullPath(Path.Combine(appDataFolder, "main.zip"));
             ZipHelper zip = new ZipHelper();
-            // Unpack errors are not checked here, so LoadCS throws if structure.xml is missing.
             await zip.UnZipFile(src, appDataFolder, this.Progress);
-            LoadCS();
+            // An unpack error, or a missing or unreadable structure.xml, is shown and a new main
+            // file can be fetched.
+            try
+            {
+                if (zip.lastError != null)
+                    throw new IOException(zip.lastError);
+                LoadCS();
+            }
+            catch (Exception ex)
+            {
+                Download.IsEnabled = false;
+                GetMainFile.IsEnabled = true;
+                System.Windows.MessageBox.Show("Unpack error: " + ex.Message, "Unpack error", System.Windows.MessageBoxButton.OK);
+            }
         }
       
 

@@ -52,14 +52,14 @@ namespace zalraLio
 
                         else
                         {
-                            // A single file that fails to extract is skipped silently and the loop
-                            // goes on with the next entry.
+                            // A single file that fails to extract sets lastError and the loop goes
+                            // on with the next entry.
                             try
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
                                 entry.ExtractToFile(destinationPath, true);
                             }
-                            catch { };
+                            catch (Exception e) { lastError = e.Message; };
                         }
                         if (progress != null)
                         {
