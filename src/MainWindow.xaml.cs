@@ -172,6 +172,7 @@ namespace zalraLio
                 mainWnd.CreateCSVRaport();
                 mainWnd.Raport.IsEnabled = true;
                 mainWnd.Cancel.IsEnabled = false;
+                mainWnd.GetMainFile.IsEnabled = true;
                 mainWnd.Progress.Value = 0;
                 System.Windows.MessageBox.Show("All lessons have been downloaded and unpacked into the catalog: " + mainWnd.appDataFolder, "Download lessons", System.Windows.MessageBoxButton.OK);
                 return;
@@ -325,8 +326,8 @@ namespace zalraLio
         }
 
         /// <summary>
-        /// Returns "tags;description;", or "" when the file is missing or unreadable, which shifts
-        /// the later columns left.
+        /// Returns "tags;description;", or two empty columns when the file is missing or unreadable,
+        /// so the later columns stay in place.
         /// </summary>
         private string ReadMetadata(string path)
         {
@@ -351,7 +352,7 @@ namespace zalraLio
                 }
             }
             catch { }
-            return m;
+            return m.Length > 0 ? m : ";;";
         }
 
         private void GetCSItem(StreamWriter sw, Object root)
