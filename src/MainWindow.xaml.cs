@@ -31,7 +31,7 @@ namespace zalraLio
         private int downloadProcessProgress;
         private int downloadProcessStarted;
         private int downloadProcessCounter;
-        private int titalItemsToDownload;
+        private int totalItemsToDownload;
         public bool cancelDownload;
         private bool firstCSVLine;
         public MainWindow()
@@ -118,7 +118,7 @@ namespace zalraLio
         /// </summary>
         private void LoadCS()
         {
-            titalItemsToDownload = 0;
+            totalItemsToDownload = 0;
             Progress.Value = 0;
             Download.IsEnabled = true;
             Cancel.IsEnabled = false;
@@ -144,7 +144,7 @@ namespace zalraLio
                 }
             }
             // The overall bar counts lessons, not percent.
-            this.Progress.Maximum = titalItemsToDownload;
+            this.Progress.Maximum = totalItemsToDownload;
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace zalraLio
             }
             // Failed lessons also count, so the report is written once every lesson has ended,
             // whatever the result.
-            if (mainWnd.downloadProcessProgress >= mainWnd.titalItemsToDownload)
+            if (mainWnd.downloadProcessProgress >= mainWnd.totalItemsToDownload)
             {
                 mainWnd.CreateCSVRaport();
                 mainWnd.Raport.IsEnabled = true;
@@ -224,7 +224,7 @@ namespace zalraLio
                 {
                     if (l1.Name == "lesson")
                     {
-                        titalItemsToDownload++;
+                        totalItemsToDownload++;
                         TextBlock tb = new TextBlock();
                         tb.Text = GetAttribute(l1, "name");             
                         ProgressBar pb = new ProgressBar();
