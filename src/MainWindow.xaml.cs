@@ -302,7 +302,7 @@ namespace zalraLio
                 string path = Path.GetFullPath(Path.Combine(appDataFolder, "solveLor_lesson_downloader_raport.csv"));
                 using (StreamWriter sw = File.CreateText(path))
                 {
-                    GetCSItem(sw, mainWnd.CS.Items.GetItemAt(0));
+                    WriteCSItem(sw, mainWnd.CS.Items.GetItemAt(0));
                 }
                 OpenWithDefaultProgram(path);
             }
@@ -316,12 +316,12 @@ namespace zalraLio
         /// Collects chapter headers from the innermost one outwards, up the Parent chain, including
         /// the course root. Semicolons are blanked so they cannot break the columns.
         /// </summary>
-        private void WriteLine(Object obj, Collection<string> items)
+        private void CollectChapterTitles(Object obj, Collection<string> items)
         {
             if(obj is TreeViewItem)
             {
                 items.Add(((obj as TreeViewItem).Header.ToString()).Replace(';', ' ')+";");
-                WriteLine((obj as TreeViewItem).Parent, items);
+                CollectChapterTitles((obj as TreeViewItem).Parent, items);
             }
         }
 
@@ -355,7 +355,7 @@ namespace zalraLio
             return m.Length > 0 ? m : ";;";
         }
 
-        private void GetCSItem(StreamWriter sw, Object root)
+        private void WriteCSItem(StreamWriter sw, Object root)
         {
             if (root is StackPanel)
             {
@@ -363,7 +363,7 @@ namespace zalraLio
                 var ld = (sp.DataContext as LessonDownloader);
                 string line = "";
                 Collection<string> titles = new Collection<string>();
-                WriteLine(sp.Parent, titles);
+                CollectChapterTitles(sp.Parent, titles);
                 // The list is reversed so that the chapters read from the root down.
                 for(int i=titles.Count-1;i>=0;i--)
                     line += titles[i];
@@ -395,7 +395,7 @@ namespace zalraLio
                 {
                     TreeViewItem tw = root as TreeViewItem;
                     foreach (var o in tw.Items)
-                        GetCSItem(sw, o);
+                        WriteCSItem(sw, o);
                 }
             }
         }
