@@ -49,7 +49,7 @@ namespace zalraLio
             if (!lessonFolder.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
             {
                 text.Text = "Lesson folder is outside of the destination directory: " + id;
-                text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
                 status = DownloadStatus.Error;
                 MainWindow.UpdateDownload();
                 return;
@@ -64,7 +64,7 @@ namespace zalraLio
                 if ((await downloader.DownloadWithProgress(url, src, progress)) < 0)
                 {
                     text.Text = downloader.lastErrorMessage;
-                    text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                    text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
                     status = DownloadStatus.Error;
                 }
                 else
@@ -79,7 +79,7 @@ namespace zalraLio
                         if (zip.lastError != null)
                         {
                             text.Text = zip.lastError;
-                            text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                            text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
                             status = DownloadStatus.Error;
                         }
                         else
@@ -94,7 +94,7 @@ namespace zalraLio
             catch (Exception e)
             {
                 text.Text = e.Message;
-                text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 0, 0));
+                text.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
                 status = DownloadStatus.Error;
             }
             MainWindow.UpdateDownload();
