@@ -38,11 +38,11 @@ namespace zalraLio
             status = DownloadStatus.InProgress;
             progress.Visibility = Visibility.Visible;
             progress.Value = 0;
-            string ppath = MainWindow.mainWnd.appDataFolder + "\\" + id;
+            string lessonPath = MainWindow.mainWnd.appDataFolder + "\\" + id;
             string baseFolder = Path.GetFullPath(MainWindow.mainWnd.appDataFolder + "\\");
             // The id comes from the course XML; resolving it shows whether it points outside the
             // chosen folder, for example through "..".
-            string lessonFolder = Path.GetFullPath(ppath);
+            string lessonFolder = Path.GetFullPath(lessonPath);
             if (!lessonFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 lessonFolder += Path.DirectorySeparatorChar;
             // Refuses lesson ids that would write outside appDataFolder.
@@ -58,8 +58,8 @@ namespace zalraLio
             // still called.
             try
             {
-                Directory.CreateDirectory(ppath);
-                string src = Path.GetFullPath(Path.Combine(ppath, id + ".zip"));
+                Directory.CreateDirectory(lessonPath);
+                string src = Path.GetFullPath(Path.Combine(lessonPath, id + ".zip"));
                 Downloader downloader = new Downloader();
                 if ((await downloader.DownloadWithProgress(url, src, progress)) < 0)
                 {
@@ -75,7 +75,7 @@ namespace zalraLio
                     {
                         progress.Value = 0;
                         ZipHelper zip = new ZipHelper();
-                        await zip.UnZipFile(src, ppath, progress);
+                        await zip.UnZipFile(src, lessonPath, progress);
                         if (zip.lastError != null)
                         {
                             text.Text = zip.lastError;
