@@ -38,7 +38,7 @@ namespace zalraLio
 
         private void URL_TextChanged(object sender, TextChangedEventArgs e)
         {
-            Download.IsEnabled = URL.Text.Length > 0 ? true : false;
+            Download.IsEnabled = URL.Text.Length > 0;
         }
     }
 }
